@@ -1,5 +1,6 @@
 namespace Mint.RennoVia.Api
 {
+    using Mint.RennoVia.Core;
     /// <summary>
     /// CLA is always 0xA0. When data is present, byte 4 is Lc; when it is absent, the header is 5
     /// bytes with a zero fifth byte.

@@ -258,7 +258,7 @@ namespace Mint.RennoVia.Api
                 throw new RennoViaException("Unexpected status data returned by the RennoVia.\n" +
                                               ex.ToString());
             }
-            int logCount = (logType == LogType.Debit ?
+            int logCount = (logType == LogType.DEBIT ?
                     status.DebitLogCount : status.CreditLogCount);
 
             return logCount;

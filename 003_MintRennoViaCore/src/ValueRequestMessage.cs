@@ -150,7 +150,7 @@ namespace Mint.RennoVia.Core
 			// There might be an optional challenge value.
 			// Parse it when it is present.
 			if (lPosition < derPacket.Length) {
-				lExtract = AsnNode.ConsumeNodeData (derPacket, lExtract.NextPosition, AsnMessage.TAG_CHALLENGE, 4);
+				lExtract = AsnNode.ConsumeNodeData (derPacket, lExtract.NextPosition, TAG_CHALLENGE, 4);
 				Challenge = Converter.Instance.ToInt (lExtract.NodeData, 0);
 				lPosition = derPacket.Length;
 			}
