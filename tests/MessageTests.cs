@@ -4,8 +4,6 @@ using Mint.RennoVia.Api;
 using Mint.RennoVia.Contract;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Mint.RennoVia.Tests
 {
     public class MessageTests
