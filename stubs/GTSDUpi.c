@@ -124,7 +124,7 @@ static int create_value(unsigned char p1, const unsigned char *data, int len, un
     int amount = get(data + 9, 3);
     EVP_MD_CTX *ctx;
 
-    if (p1 > 1 || len != (p1 == 0 ? 19 : 15))
+    if (len != (p1 == 0 ? 19 : 15))
         return *sw = 0x6700, 0;
     if (memcmp(data, card->id, 8) == 0)
         return *sw = 0x6988, 0;
