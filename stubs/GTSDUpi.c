@@ -1,7 +1,8 @@
 /*
  * Stand-in for the GTSDUpi reader driver and the RennoVia card in its reader; no real device is reached.
- * It holds two cards whose keys and certificates lie beside this file (cardN.key, cardN.crt, issued by ca.crt);
- * each SDSCConnectDev puts card RENNOVIA_CARD (unset or 1: the first, 2: the second) in the reader.
+ * It holds three cards whose keys and certificates lie beside this file (cardN.key, cardN.crt, issued by ca.crt;
+ * ca.crl revokes the third card's certificate); each SDSCConnectDev puts card RENNOVIA_CARD (unset or 1: the
+ * first, 2: the second, 3: the third) in the reader.
  * The cards answer the APDUs of RennoViaAccessor and keep their balance and logs in memory for the
  * life of the process.
  */
@@ -33,9 +34,10 @@ typedef struct {
     int cert_len;
 } Card;
 
-static Card cards[2] = {
+static Card cards[3] = {
     { "card1", { 0x11, 0x11, 0x22, 0x22, 0x33, 0x33, 0x44, 0x44 }, 100000 },
     { "card2", { 0x55, 0x55, 0x66, 0x66, 0x77, 0x77, 0x88, 0x84 }, 100000 },
+    { "card3", { 0x99, 0x99, 0x88, 0x88, 0x77, 0x77, 0x66, 0x68 }, 100000 },
 };
 
 static const unsigned char CURRENCY = 3; /* EUR */
@@ -217,7 +219,7 @@ int SDSCListDevs(char *drives, int *drives_len, int *drive_num)
 int SDSCConnectDev(const char *drive, intptr_t *device)
 {
     const char *chosen = getenv("RENNOVIA_CARD");
-    Card *c = (chosen != NULL && strcmp(chosen, "2") == 0) ? &cards[1] : &cards[0];
+    Card *c = &cards[chosen != NULL && (strcmp(chosen, "2") == 0 || strcmp(chosen, "3") == 0) ? chosen[0] - '1' : 0];
 
     if (!load_card(c))
         return 1;

@@ -10,7 +10,7 @@ using Xunit;
 namespace Mint.RennoVia.Tests
 {
     /// <summary>
-    /// Runs against the two cards of the reader stand-in in stubs/; their state lives as long as the
+    /// Runs against the cards of the reader stand-in in stubs/; their state lives as long as the
     /// test process, so each test checks changes rather than absolute balances.
     /// </summary>
     public class CardTests
@@ -164,11 +164,16 @@ namespace Mint.RennoVia.Tests
         }
 
         [Fact]
-        public void CertificateNotFromTheCaIsRefused()
+        public void CertificateNotFromTheCaOrRevokedIsRefused()
         {
             byte[] untrusted = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "untrusted.cer"));
 
             Assert.False(MessageFactory.Instance.VerifyCertificate(untrusted));
+
+            // The stand-in's third card holds a certificate that the CA's revocation list revokes.
+            IValueRequestMessage request = mContainer.MessageFactory.CreateValueRequestMessage(Card2Id, 10, CurrencyCode.EUR);
+            string text = Insert(3).CreateValueMessage(request).ToBase64String();
+            Assert.Throws<IOException>(() => mContainer.MessageFactory.ToMessage(text));
         }
     }
 }

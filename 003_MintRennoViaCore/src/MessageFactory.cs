@@ -83,7 +83,7 @@ namespace Mint.RennoVia.Core
 
 				// Let's build a chain to ensure it has a valid Root CA
 				X509Chain lChain = new X509Chain (true);
-				lChain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+				lChain.ChainPolicy.RevocationMode = X509RevocationMode.Online;
 				bool lChainStatus = lChain.Build (lCert);
 
 				return lChainStatus;
