@@ -198,6 +198,8 @@ namespace Mint.RennoVia.Core
                 throw new IOException("Unexpected data Length found.");
 
             int pos = MoveToNodeData(derPacket, currentPosition);
+            if ((pos < 0) && (length == 0))
+                pos = derPacket.Length;      // point past the end of the array (we have read all data).
             if ((pos < 0) || ((pos + length) > derPacket.Length))
                 throw new IOException("Unexpected node structure.");
 
@@ -217,7 +219,7 @@ namespace Mint.RennoVia.Core
         public static int MoveToDataAndCheck(byte[] derPacket, int currentPosition, byte expectedTag)
         {
             int pos = MoveToNodeData(derPacket, currentPosition);
-            if (pos < 0) throw new IOException("Unexpected node structure.");
+            if ((pos < 0) || (pos >= derPacket.Length)) throw new IOException("Unexpected node structure.");
 
             if (derPacket[pos] != expectedTag)
                 throw new IOException("Unexpected tag found.");
@@ -286,11 +288,11 @@ namespace Mint.RennoVia.Core
             else
             {
                 byte bytes_to_follow = (byte)(len & 0x7f);
-                if (bytes_to_follow == 1)
+                if ((bytes_to_follow == 1) && ((nodeStart + 2) < derPacket.Length))
                 {
                     length = 0xFF & (int)derPacket[nodeStart + 2];
                 }
-                else if (bytes_to_follow == 2)
+                else if ((bytes_to_follow == 2) && ((nodeStart + 3) < derPacket.Length))
                 {
                     length = (0xFF & ((int)derPacket[nodeStart + 2])) << 8;
                     length = length | (0xFF & ((int)derPacket[nodeStart + 3]));

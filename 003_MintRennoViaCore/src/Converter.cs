@@ -39,7 +39,7 @@ namespace Mint.RennoVia.Core
 			id = id.Trim ();
 
 			long lValue;
-			if (id.Length != 16 || !long.TryParse (id, out lValue)) {
+			if (id.Length != 16 || !long.TryParse (id, System.Globalization.NumberStyles.None, null, out lValue)) {
 				return null;
 			}
 
