@@ -53,7 +53,7 @@ namespace Mint.RennoVia.Api
         /// The reader list is fetched once and reused, so later connects go to the same drive
         /// string.
         /// </summary>
-        private static StringBuilder sDrives = new StringBuilder();
+        private static StringBuilder sDrives = new StringBuilder(1000);
 
         private ApduProcessor()
         {
