@@ -219,7 +219,7 @@ namespace Mint.RennoVia.Core
         public static int MoveToDataAndCheck(byte[] derPacket, int currentPosition, byte expectedTag)
         {
             int pos = MoveToNodeData(derPacket, currentPosition);
-            if ((pos < 0) || (pos >= derPacket.Length)) throw new IOException("Unexpected node structure.");
+            if (pos < 0) throw new IOException("Unexpected node structure.");
 
             if (derPacket[pos] != expectedTag)
                 throw new IOException("Unexpected tag found.");
@@ -253,7 +253,7 @@ namespace Mint.RennoVia.Core
             {
                 int bytes_to_follow = length & 0x7f;
 
-                if (bytes_to_follow > 0 && bytes_to_follow <= 2)
+                if (bytes_to_follow > 0 && bytes_to_follow <= 2 && (nodeStart + 2 + bytes_to_follow) < derPacket.Length)
                 {
                     pos = nodeStart + 2 + bytes_to_follow;
                 }
