@@ -124,15 +124,15 @@ namespace Mint.RennoVia.Api
             int numOfEntries)
         {
             // Bounds match the 2-byte log index. Note that zero is accepted despite the message.
-            if ((startIndex < 0) || (startIndex > 65535))
+            if ((startIndex < 0) || (startIndex > RennoViaData.MAX_LOG_COUNT))
             {
                 throw new ArgumentException("Parameter 'startIndex' must be an integer less than " +
-                                            65535 + " and greater than 0.");
+                                            RennoViaData.MAX_LOG_COUNT + " and greater than 0.");
             }
-            if ((numOfEntries < 1) || (numOfEntries + startIndex > 65535))
+            if ((numOfEntries < 1) || (numOfEntries + startIndex > RennoViaData.MAX_LOG_COUNT))
             {
                 throw new ArgumentException("Parameter 'numOfEntries' must be a positive integer less than " +
-                                            65535);
+                                            RennoViaData.MAX_LOG_COUNT);
             }
 
             using (RennoViaAccessor accessor = new RennoViaAccessor())

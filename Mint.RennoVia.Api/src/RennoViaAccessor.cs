@@ -66,7 +66,7 @@ namespace Mint.RennoVia.Api
             byte[] idBin = sConverter.ConvertRennoViaId(payeeId);
             // The payee id must convert to exactly 8 bytes because the field offsets below assume
             // it.
-            if ((idBin == null) || (idBin.Length != 8))
+            if ((idBin == null) || (idBin.Length != RennoViaData.SIZE_RENNOVIA_ID))
                 throw new ArgumentException("Invalid payeeId.");
 
             int dataLen;
@@ -89,7 +89,7 @@ namespace Mint.RennoVia.Api
 
             // payee rennovia id(8)
             ArrayUtility.CopyArray(idBin, data, index);
-            index += 8;
+            index += RennoViaData.SIZE_RENNOVIA_ID;
 
             // currency(1)
             data[index] = Convert.ToByte(currency);
@@ -97,7 +97,7 @@ namespace Mint.RennoVia.Api
 
             //amount(3)
             ArrayUtility.CopyArray(sConverter.Convert3ByteInt(amount), data, index);
-            index += 3;
+            index += RennoViaData.SIZE_AMOUNT;
 
             // Must match the dataLen chosen above; writing the challenge whenever it is non-zero
             // keeps the timestamp at offset 12 or 16.
@@ -106,7 +106,7 @@ namespace Mint.RennoVia.Api
                 //Challenge(4)    
                 // currently only 4 byte challenge is supported. 
                 ArrayUtility.CopyArray(sConverter.ConvertInt(challenge), data, index);
-                index += 4;
+                index += RennoViaData.SIZE_CHALLENGE;
             }
 
             // Local time is used, not UTC, so the stamp follows the host clock and time zone.

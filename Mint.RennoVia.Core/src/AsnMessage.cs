@@ -70,7 +70,7 @@ namespace Mint.RennoVia.Core
 		{
 			AsnNode lRoot = new AsnNode (TAG_MESSAGE_PACKET);
 
-			AsnNode lHead = new AsnNode ((byte) 0x30);
+			AsnNode lHead = new AsnNode (AsnNode.TAG_SEQUENCE);
 			lRoot.AddChild (lHead);
 
 			AsnNode lPacketVersion = new AsnNode (TAG_VERSION);
@@ -84,7 +84,7 @@ namespace Mint.RennoVia.Core
 				AsnNode lAnnotation = new AsnNode (TAG_ANNOTATION);
 				lHead.AddChild (lAnnotation);
 
-				AsnNode lAnnotationString = new AsnNode ((byte) 0x16, Encoding.ASCII.GetBytes (this.Annotation));
+				AsnNode lAnnotationString = new AsnNode (AsnNode.TAG_IA5STRING, Encoding.ASCII.GetBytes (this.Annotation));
 				lAnnotation.AddChild (lAnnotationString);
 			}
 

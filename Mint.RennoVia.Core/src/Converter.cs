@@ -18,10 +18,10 @@ namespace Mint.RennoVia.Core
 		#region Methods
 		public string ToRennoViaId(byte[] data, int offset)
 		{
-			this.CheckArguments (data, offset, 8);
+			this.CheckArguments (data, offset, RennoViaData.SIZE_RENNOVIA_ID);
 
 			StringBuilder lIdBuilder = new StringBuilder ();
-			for (int i = offset; i < offset + 8; i++) {
+			for (int i = offset; i < offset + RennoViaData.SIZE_RENNOVIA_ID; i++) {
 				int lHighest = (data [i] & 0xF0) >> 4; 
 				int lLowest = data [i] & 0x0F;
 
@@ -46,7 +46,7 @@ namespace Mint.RennoVia.Core
 			int lDigit = 0;
 			int lSum = 0;
 
-			byte[] lData = new byte[8];
+			byte[] lData = new byte[RennoViaData.SIZE_RENNOVIA_ID];
 			int[] doubling = new int[] {
 				0, 2, 4, 6, 8, 1, 3, 5, 7, 9
 			};
@@ -73,7 +73,7 @@ namespace Mint.RennoVia.Core
 
 		public string ToRennoViaVersion(byte[] data, int offset)
 		{
-			this.CheckArguments (data, offset, 1);
+			this.CheckArguments (data, offset, RennoViaData.SIZE_RENNOVIA_VERSION);
 
 			byte value = data [offset];
 
@@ -104,7 +104,7 @@ namespace Mint.RennoVia.Core
 
 		public DateTime ToDateTime(byte[] data, int offset)
 		{
-			this.CheckArguments (data, offset, 3);
+			this.CheckArguments (data, offset, RennoViaData.SIZE_TIMESTAMP);
 
 			byte b1 = (byte) data [offset];
 			byte b2 = (byte) data [offset + 1];
@@ -141,7 +141,7 @@ namespace Mint.RennoVia.Core
 
 		public bool ToBoolean(byte[] data, int offset)
 		{
-			this.CheckArguments (data, offset, 1);
+			this.CheckArguments (data, offset, RennoViaData.SIZE_BOOLEAN);
 			return (data [offset] == (byte) 0xFF);
 		}
 

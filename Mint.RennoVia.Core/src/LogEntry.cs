@@ -29,16 +29,16 @@ namespace Mint.RennoVia.Core
 			int offset = 0;
 			this.PayerId = Converter.Instance.ToRennoViaId(rawData, offset);
 
-			offset += 8;
+			offset += RennoViaData.SIZE_RENNOVIA_ID;
 			this.PayeeId = Converter.Instance.ToRennoViaId(rawData, offset);
 
 			offset += 9;
 			this.Amount = Converter.Instance.To3ByteInt(rawData, offset);
 
-			offset += 3;
+			offset += RennoViaData.SIZE_AMOUNT;
 			this.Challenge = Converter.Instance.ToInt(rawData, offset);
 
-			offset += 4;
+			offset += RennoViaData.SIZE_CHALLENGE;
 			this.TransactionTime = Converter.Instance.ToDateTime(rawData, offset);
 		}
 

@@ -114,10 +114,10 @@ namespace Mint.RennoVia.Core
 			}
 
 			// Interpret the packet version byte and check version correctness
-			lPosition = AsnNode.MoveToDataAndCheck (lDerPacket, lPosition, (byte) 0x30);
+			lPosition = AsnNode.MoveToDataAndCheck (lDerPacket, lPosition, AsnNode.TAG_SEQUENCE);
 			lPosition = AsnNode.MoveToDataAndCheck (lDerPacket, lPosition, (byte) AsnMessage.TAG_VERSION);
 			lPosition = AsnNode.MoveToDataAndCheck (lDerPacket, lPosition, AsnMessage.TAG_INNER_VERSION);
-			NodeDataExtract lExtract = AsnNode.ConsumeNodeData (lDerPacket, lPosition, AsnMessage.TAG_INNER_VERSION, 1);
+			NodeDataExtract lExtract = AsnNode.ConsumeNodeData (lDerPacket, lPosition, AsnMessage.TAG_INNER_VERSION, AsnMessage.SIZE_PACKET_VERSION);
 
 			// Ensure the packet version used by the Message is supported
 			if (lExtract.NodeData [0] != AsnMessage.PACKET_VERSION) {
@@ -130,8 +130,8 @@ namespace Mint.RennoVia.Core
 
 			// Optional annotation
 			if (lDerPacket [lPosition] == AsnMessage.TAG_ANNOTATION) {
-				lPosition = AsnNode.MoveToDataAndCheck (lDerPacket, lPosition, (byte) 0x16);
-				lExtract = AsnNode.ConsumeNodeData (lDerPacket, lPosition, (byte) 0x16);
+				lPosition = AsnNode.MoveToDataAndCheck (lDerPacket, lPosition, AsnNode.TAG_IA5STRING);
+				lExtract = AsnNode.ConsumeNodeData (lDerPacket, lPosition, AsnNode.TAG_IA5STRING);
 
 				lSeed.Annotation = System.Text.Encoding.ASCII.GetString (lExtract.NodeData);
 				lPosition = lExtract.NextPosition;

@@ -35,7 +35,7 @@ namespace Mint.RennoVia.Core
 			int offset = 0;
 			this.Id = Converter.Instance.ToRennoViaId (rawData, offset);
 
-			offset += 8;
+			offset += RennoViaData.SIZE_RENNOVIA_ID;
 			this.CurrencyCode = (CurrencyCode) rawData [offset];
 
 			this.Version = Converter.Instance.ToRennoViaVersion (rawData, rawData.Length - 1);

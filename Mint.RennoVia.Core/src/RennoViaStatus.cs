@@ -21,7 +21,7 @@ namespace Mint.RennoVia.Core
 			int offset = 9;
 			this.Balance = Converter.Instance.To3ByteInt (rawData, offset);
 
-			offset += 3;
+			offset += RennoViaData.SIZE_AMOUNT;
 			this.CreditLogCount = Converter.Instance.To2ByteInt (rawData, offset);
 
 			offset += 2;
@@ -36,7 +36,7 @@ namespace Mint.RennoVia.Core
 			offset += 2;
 			this.MaxCreditAllowed = Converter.Instance.To3ByteInt (rawData, offset);
 
-			offset += 3;
+			offset += RennoViaData.SIZE_AMOUNT;
 			this.MaxDebitAllowed = Converter.Instance.To3ByteInt (rawData, offset);
 		}
 		#endregion Constructors

@@ -114,7 +114,7 @@ namespace Mint.RennoVia.Core
 			AsnNode lInnerPacket = new AsnNode (AsnMessage.TAG_INNER_PACKET_VALUE_MESSAGE);
 			lRef.Tail.AddChild (lInnerPacket);
 
-			AsnNode lValueMessage = new AsnNode ((byte) 0x30);
+			AsnNode lValueMessage = new AsnNode (AsnNode.TAG_SEQUENCE);
 			lInnerPacket.AddChild (lValueMessage);
 
 			try {
@@ -149,8 +149,8 @@ namespace Mint.RennoVia.Core
 
 			int lPosition = payloadPosition;
 
-			lPosition = AsnNode.MoveToDataAndCheck (derPacket, lPosition, (byte) 0x30);
-			lPosition = AsnNode.MoveToDataAndCheck (derPacket, lPosition, (byte) 0x30);
+			lPosition = AsnNode.MoveToDataAndCheck (derPacket, lPosition, AsnNode.TAG_SEQUENCE);
+			lPosition = AsnNode.MoveToDataAndCheck (derPacket, lPosition, AsnNode.TAG_SEQUENCE);
 
 			if (lPosition + ValueMessage.SIZE_OF_DER_VALUE_DATA > derPacket.Length) {
 				throw new System.IO.IOException ("The DER encoded packet is too short for a valid Value Message");
@@ -170,7 +170,7 @@ namespace Mint.RennoVia.Core
 
 				// Parse the certificate information
 				this.PayerCertificate = ArrayUtility.CopyArray(derPacket, lPosition, derPacket.Length - lPosition);
-				this.PayerCertificate[0] = 0x030;
+				this.PayerCertificate[0] = AsnNode.TAG_SEQUENCE;
 
 				lPosition = derPacket.Length;
 			}
@@ -194,13 +194,13 @@ namespace Mint.RennoVia.Core
 				byte[] lData = new byte[52];
 
 				lData [0] = lRennoViaVersion;
-				Buffer.BlockCopy (lPayerId, 0, lData, 1, 8);
-				Buffer.BlockCopy (lPayeeId, 0, lData, 9, 8);
+				Buffer.BlockCopy (lPayerId, 0, lData, 1, RennoViaData.SIZE_RENNOVIA_ID);
+				Buffer.BlockCopy (lPayeeId, 0, lData, 9, RennoViaData.SIZE_RENNOVIA_ID);
 				lData [17] = (byte) lCurrencyCode;
-				Buffer.BlockCopy (lAmount, 0, lData, 18, 3);
-				Buffer.BlockCopy (lChallenge, 0, lData, 21, 4);
-				Buffer.BlockCopy (lCreatedTime, 0, lData, 25, 3);
-				Buffer.BlockCopy (this.TAC, 0, lData, 28, 24);
+				Buffer.BlockCopy (lAmount, 0, lData, 18, RennoViaData.SIZE_AMOUNT);
+				Buffer.BlockCopy (lChallenge, 0, lData, 21, RennoViaData.SIZE_CHALLENGE);
+				Buffer.BlockCopy (lCreatedTime, 0, lData, 25, RennoViaData.SIZE_TIMESTAMP);
+				Buffer.BlockCopy (this.TAC, 0, lData, 28, RennoViaData.SIZE_TAC);
 
 				bool isVerified = lPublicKey.VerifyData (lData, "SHA1", this.Signature);
 				return isVerified;
@@ -221,40 +221,40 @@ namespace Mint.RennoVia.Core
 			}
 
 			int position = 0;
-			if (derValueData [position] != 0x30) {
+			if (derValueData [position] != AsnNode.TAG_SEQUENCE) {
 				throw new System.IO.IOException ("Unexpected tag found at the beginning of the DER encoded Value Message.");
 			}
 
-			position = AsnNode.MoveToDataAndCheck (derValueData, position, (byte) 4);
+			position = AsnNode.MoveToDataAndCheck (derValueData, position, AsnNode.TAG_OCTET_STRING);
 
 			// Inner packet version
-			NodeDataExtract lExtract = AsnNode.ConsumeNodeData(derValueData, position, (byte) 0x04, 1);
+			NodeDataExtract lExtract = AsnNode.ConsumeNodeData(derValueData, position, AsnNode.TAG_OCTET_STRING, RennoViaData.SIZE_RENNOVIA_VERSION);
 
 			// Other fields
 			this.RennoViaVersion = Converter.Instance.ToRennoViaVersion (lExtract.NodeData, 0);
 
-			lExtract = AsnNode.ConsumeNodeData (derValueData, lExtract.NextPosition, (byte) 0x04, 8);
+			lExtract = AsnNode.ConsumeNodeData (derValueData, lExtract.NextPosition, AsnNode.TAG_OCTET_STRING, RennoViaData.SIZE_RENNOVIA_ID);
 			this.PayerId = Converter.Instance.ToRennoViaId (lExtract.NodeData, 0);
 
-			lExtract = AsnNode.ConsumeNodeData (derValueData, lExtract.NextPosition, (byte) 0x04, 8);
+			lExtract = AsnNode.ConsumeNodeData (derValueData, lExtract.NextPosition, AsnNode.TAG_OCTET_STRING, RennoViaData.SIZE_RENNOVIA_ID);
 			this.PayeeId = Converter.Instance.ToRennoViaId (lExtract.NodeData, 0);
 
-			lExtract = AsnNode.ConsumeNodeData (derValueData, lExtract.NextPosition, (byte) 0x04, 1);
+			lExtract = AsnNode.ConsumeNodeData (derValueData, lExtract.NextPosition, AsnNode.TAG_OCTET_STRING, RennoViaData.SIZE_CURRENCY_CODE);
 			this.CurrencyCode = (CurrencyCode) System.Convert.ToInt32 (lExtract.NodeData [0]);
 
-			lExtract = AsnNode.ConsumeNodeData (derValueData, lExtract.NextPosition, (byte) 0x04, 3);
+			lExtract = AsnNode.ConsumeNodeData (derValueData, lExtract.NextPosition, AsnNode.TAG_OCTET_STRING, RennoViaData.SIZE_AMOUNT);
 			this.Amount = Converter.Instance.To3ByteInt (lExtract.NodeData, 0);
 
-			lExtract = AsnNode.ConsumeNodeData (derValueData, lExtract.NextPosition, (byte) 0x04, 4);
+			lExtract = AsnNode.ConsumeNodeData (derValueData, lExtract.NextPosition, AsnNode.TAG_OCTET_STRING, RennoViaData.SIZE_CHALLENGE);
 			this.Challenge = Converter.Instance.ToInt (lExtract.NodeData, 0);
 
-			lExtract = AsnNode.ConsumeNodeData (derValueData, lExtract.NextPosition, (byte) 0x04, 3);
+			lExtract = AsnNode.ConsumeNodeData (derValueData, lExtract.NextPosition, AsnNode.TAG_OCTET_STRING, RennoViaData.SIZE_TIMESTAMP);
 			this.CreatedTime = Converter.Instance.ToDateTime (lExtract.NodeData, 0);
 
-			lExtract = AsnNode.ConsumeNodeData (derValueData, lExtract.NextPosition, (byte) 0x04, 24);
+			lExtract = AsnNode.ConsumeNodeData (derValueData, lExtract.NextPosition, AsnNode.TAG_OCTET_STRING, RennoViaData.SIZE_TAC);
 			this.TAC = lExtract.NodeData;
 
-			lExtract = AsnNode.ConsumeNodeData (derValueData, lExtract.NextPosition, (byte) 0x04, 128);
+			lExtract = AsnNode.ConsumeNodeData (derValueData, lExtract.NextPosition, AsnNode.TAG_OCTET_STRING, RennoViaData.SIZE_SIGNATURE);
 			this.Signature = lExtract.NodeData;
 
 			this.Value = derValueData;

@@ -97,13 +97,13 @@ namespace Mint.RennoVia.Core
 			AsnNode lInnerPacket = new AsnNode (AsnMessage.TAG_INNER_PACKET_VALUE_REQUEST);
 			lRef.Tail.AddChild (lInnerPacket);
 
-			AsnNode lValueRequest = new AsnNode ((byte) 0x30);
+			AsnNode lValueRequest = new AsnNode (AsnNode.TAG_SEQUENCE);
 			lInnerPacket.AddChild (lValueRequest);
-			lValueRequest.AddChild (new AsnNode ((byte) 0x04, Converter.Instance.ConvertRennoViaId (this.PayeeId)));
-			lValueRequest.AddChild (new AsnNode ((byte) 0x04, new byte[] { System.Convert.ToByte (this.CurrencyCode) }));
-			lValueRequest.AddChild (new AsnNode ((byte) 0x04, Converter.Instance.Convert3ByteInt (this.Amount)));
-			lValueRequest.AddChild (new AsnNode ((byte) 0x01, Converter.Instance.ConvertBoolean (this.CertificateRequested)));
-			lValueRequest.AddChild (new AsnNode ((byte) 0x16, Encoding.ASCII.GetBytes (this.ResponseAddress)));
+			lValueRequest.AddChild (new AsnNode (AsnNode.TAG_OCTET_STRING, Converter.Instance.ConvertRennoViaId (this.PayeeId)));
+			lValueRequest.AddChild (new AsnNode (AsnNode.TAG_OCTET_STRING, new byte[] { System.Convert.ToByte (this.CurrencyCode) }));
+			lValueRequest.AddChild (new AsnNode (AsnNode.TAG_OCTET_STRING, Converter.Instance.Convert3ByteInt (this.Amount)));
+			lValueRequest.AddChild (new AsnNode (AsnNode.TAG_BOOLEAN, Converter.Instance.ConvertBoolean (this.CertificateRequested)));
+			lValueRequest.AddChild (new AsnNode (AsnNode.TAG_IA5STRING, Encoding.ASCII.GetBytes (this.ResponseAddress)));
 
 			// Add challenge when it is non-zero
 			if (Challenge != 0) {
@@ -127,22 +127,22 @@ namespace Mint.RennoVia.Core
 
 			int lPosition = payloadPosition;
 
-			lPosition = AsnNode.MoveToDataAndCheck (derPacket, lPosition, 0x30);
-			lPosition = AsnNode.MoveToDataAndCheck (derPacket, lPosition, 0x04);
+			lPosition = AsnNode.MoveToDataAndCheck (derPacket, lPosition, AsnNode.TAG_SEQUENCE);
+			lPosition = AsnNode.MoveToDataAndCheck (derPacket, lPosition, AsnNode.TAG_OCTET_STRING);
 
-			NodeDataExtract lExtract = AsnNode.ConsumeNodeData (derPacket, lPosition, (byte) 0x04, 8);
+			NodeDataExtract lExtract = AsnNode.ConsumeNodeData (derPacket, lPosition, AsnNode.TAG_OCTET_STRING, RennoViaData.SIZE_RENNOVIA_ID);
 			mPayeeId = Converter.Instance.ToRennoViaId (lExtract.NodeData, 0);
 
-			lExtract = AsnNode.ConsumeNodeData (derPacket, lExtract.NextPosition, (byte) 0x04, 1);
+			lExtract = AsnNode.ConsumeNodeData (derPacket, lExtract.NextPosition, AsnNode.TAG_OCTET_STRING, RennoViaData.SIZE_CURRENCY_CODE);
 			CurrencyCode = (CurrencyCode)System.Convert.ToInt32 (lExtract.NodeData [0]);
 
-			lExtract = AsnNode.ConsumeNodeData (derPacket, lExtract.NextPosition, (byte) 0x04, 3);
+			lExtract = AsnNode.ConsumeNodeData (derPacket, lExtract.NextPosition, AsnNode.TAG_OCTET_STRING, RennoViaData.SIZE_AMOUNT);
 			Amount = Converter.Instance.To3ByteInt (lExtract.NodeData, 0);
 
-			lExtract = AsnNode.ConsumeNodeData (derPacket, lExtract.NextPosition, (byte) 0x01, 1);
+			lExtract = AsnNode.ConsumeNodeData (derPacket, lExtract.NextPosition, AsnNode.TAG_BOOLEAN, RennoViaData.SIZE_BOOLEAN);
 			CertificateRequested = Converter.Instance.ToBoolean (lExtract.NodeData, 0);
 
-			lExtract = AsnNode.ConsumeNodeData (derPacket, lExtract.NextPosition, (byte) 0x16);
+			lExtract = AsnNode.ConsumeNodeData (derPacket, lExtract.NextPosition, AsnNode.TAG_IA5STRING);
 			ResponseAddress = Encoding.ASCII.GetString (lExtract.NodeData);
 
 			lPosition = lExtract.NextPosition;
@@ -150,7 +150,7 @@ namespace Mint.RennoVia.Core
 			// There might be an optional challenge value.
 			// Parse it when it is present.
 			if (lPosition < derPacket.Length) {
-				lExtract = AsnNode.ConsumeNodeData (derPacket, lExtract.NextPosition, TAG_CHALLENGE, 4);
+				lExtract = AsnNode.ConsumeNodeData (derPacket, lExtract.NextPosition, TAG_CHALLENGE, RennoViaData.SIZE_CHALLENGE);
 				Challenge = Converter.Instance.ToInt (lExtract.NodeData, 0);
 				lPosition = derPacket.Length;
 			}
