@@ -25,7 +25,7 @@ namespace Mint.RennoVia.Api
         }
 
         internal ApduCommand(byte instruction, byte[] inputData)
-            : this(instruction, (byte)0x00, (byte)0x00, inputData)
+            : this(instruction, 0x00, 0x00, inputData)
         { 
         }
 
@@ -40,12 +40,12 @@ namespace Mint.RennoVia.Api
         }
 
         internal ApduCommand(byte instruction, byte p1)
-            : this(instruction, p1, (byte)0x00, null )
+            : this(instruction, p1, 0x00, null )
         { 
         }
 
         internal ApduCommand(byte instruction)
-            : this(instruction, (byte)0x00, (byte)0x00, null )
+            : this(instruction, 0x00, 0x00, null )
         { 
         }
 

@@ -140,17 +140,17 @@ namespace Mint.RennoVia.Api
             }
 
             // Read the rest of data. 
-            if (output[ receivedCount[0] - ApduResponse.STATUS_SIZE] == (byte)0x61)
+            if (output[ receivedCount[0] - ApduResponse.STATUS_SIZE] == 0x61)
             {
-                apduCmd[0] = (byte)0x00;
-                apduCmd[1] = (byte)0xC0;
-                apduCmd[2] = (byte)0x00;
-                apduCmd[3] = (byte)0x00;
+                apduCmd[0] = 0x00;
+                apduCmd[1] = 0xC0;
+                apduCmd[2] = 0x00;
+                apduCmd[3] = 0x00;
                 apduCmd[4] = output[receivedCount[0] - 1];
                 receivedCount[0] = output.Length;
                 resultCode = SDSCTransmitEx(connection, apduCmd, 5, SDSC_DEV_DEFAULT_TIME_OUT, output, receivedCount);
             }
-            else if (output[receivedCount[0] - ApduResponse.STATUS_SIZE] == (byte)0x6C)
+            else if (output[receivedCount[0] - ApduResponse.STATUS_SIZE] == 0x6C)
             {
                 apduCmd[4] = output[receivedCount[0] - 1];
                 receivedCount[0] = output.Length;
@@ -170,8 +170,8 @@ namespace Mint.RennoVia.Api
             }
 
             // SW1 is the high byte and SW2 the low byte. Example: 0x90 0x00 gives 0x9000.
-            int status = (((int)output[receivedCount[0] - ApduResponse.STATUS_SIZE] & 0xFF) << 8) |
-                           ((int)output[receivedCount[0] - 1] & 0xFF);
+            int status = ((output[receivedCount[0] - ApduResponse.STATUS_SIZE] & 0xFF) << 8) |
+                           (output[receivedCount[0] - 1] & 0xFF);
 
             return new ApduResponse(status, data);
         }

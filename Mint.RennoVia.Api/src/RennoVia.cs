@@ -76,11 +76,9 @@ namespace Mint.RennoVia.Api
 
                 try 
                 {
-                    IValueMessage message = sMessageFactory.CreateValueMessage(derData, 
+                    return sMessageFactory.CreateValueMessage(derData, 
                         cert, 
                         request.Annotation);
-
-                    return message;
                 }
                 catch (IOException ex)
                 {
@@ -105,10 +103,9 @@ namespace Mint.RennoVia.Api
 
                 try
                 {
-                    IValueMessage message = sMessageFactory.CreateValueMessage(derData,
-                                                                               cert,
-                                                                               annotation);
-                    return message;
+                    return sMessageFactory.CreateValueMessage(derData,
+                                                              cert,
+                                                              annotation);
                 }
                 catch (IOException ex)
                 {
@@ -258,10 +255,8 @@ namespace Mint.RennoVia.Api
                 throw new RennoViaException("Unexpected status data returned by the RennoVia.\n" +
                                               ex.ToString());
             }
-            int logCount = (logType == LogType.DEBIT ?
+            return (logType == LogType.DEBIT ?
                     status.DebitLogCount : status.CreditLogCount);
-
-            return logCount;
         }
     }
 }

@@ -9,13 +9,13 @@ namespace Mint.RennoVia.Api
     /// </summary>
     internal sealed class RennoViaAccessor : IDisposable 
     {
-        private const byte INS_READ_CARD_INFO = (byte)0xB0;
-        private const byte INS_INPUT_CERTIFICATE = (byte)0xD4;
-        private const byte INS_OUTPUT_CERTIFICATE = (byte)0xD2;
-        private const byte INS_CREATE_VALUE = (byte)0xD0;
-        private const byte INS_LOAD_VALUE = (byte)0xD6;
-        private const byte INS_READ_LOG = (byte)0xB2;
-        private const byte INS_READ_LAST_DEBIT = (byte)0xDA;
+        private const byte INS_READ_CARD_INFO = 0xB0;
+        private const byte INS_INPUT_CERTIFICATE = 0xD4;
+        private const byte INS_OUTPUT_CERTIFICATE = 0xD2;
+        private const byte INS_CREATE_VALUE = 0xD0;
+        private const byte INS_LOAD_VALUE = 0xD6;
+        private const byte INS_READ_LOG = 0xB2;
+        private const byte INS_READ_LAST_DEBIT = 0xDA;
 
         private const int STATUS_OK = 0x9000;
         private const int STATUS_NOT_FOUND = 0x6a82;

@@ -14,19 +14,19 @@ namespace Mint.RennoVia.Core
 		internal const byte TAG_MESSAGE_PACKET = 0x60;
 
 		/* Components of the message packet */
-		internal const byte TAG_VERSION = (byte) 0xa0;
+		internal const byte TAG_VERSION = 0xa0;
 		/* Inner TAG_VERSION has special DER encoding */
-		internal const byte TAG_INNER_VERSION = (byte) 0xa;
-		internal const byte TAG_ANNOTATION = (byte) 0xa1;
-		internal const byte TAG_PACKET = (byte) 0xa2;
+		internal const byte TAG_INNER_VERSION = 0xa;
+		internal const byte TAG_ANNOTATION = 0xa1;
+		internal const byte TAG_PACKET = 0xa2;
 
 		/* Inner payload packets */
-		internal const byte TAG_INNER_PACKET_VALUE_MESSAGE = (byte) 0xab;
-		internal const byte TAG_INNER_PACKET_VALUE_REQUEST = (byte) 0xa1;
+		internal const byte TAG_INNER_PACKET_VALUE_MESSAGE = 0xab;
+		internal const byte TAG_INNER_PACKET_VALUE_REQUEST = 0xa1;
 
 		/* Message packet version used on the wire */
 		internal const int SIZE_PACKET_VERSION = 0x1;
-		internal const byte PACKET_VERSION = (byte) 0x1;
+		internal const byte PACKET_VERSION = 0x1;
 
 		#endregion Constants
 
@@ -98,8 +98,7 @@ namespace Mint.RennoVia.Core
 		{
 			AsnPacketReference lMessage = this.BuildAsnTree ();
 			byte[] lEncodedPacket = lMessage.Head.GetDerEncoding ();
-			string lBase64Message = this.mBase64Processor.Encode (lEncodedPacket);
-			return lBase64Message;
+			return this.mBase64Processor.Encode (lEncodedPacket);
 		}
 
 		#endregion Methods

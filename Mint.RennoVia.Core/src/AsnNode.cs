@@ -14,67 +14,67 @@ namespace Mint.RennoVia.Core
         /// <summary>
         /// Identifier for a boolean ASN.1 node.  Used internally.
         /// </summary>
-        public const byte TAG_BOOLEAN = (byte)0x01;
+        public const byte TAG_BOOLEAN = 0x01;
 
         /// <summary>
         /// Identifier for an octet string ASN.1 node.  Used internally.
         /// </summary>
-        public const byte TAG_OCTET_STRING = (byte)0x04;
+        public const byte TAG_OCTET_STRING = 0x04;
 
         /// <summary>
         /// Identifier for an IA5String ASN.1 node.  Used internally.
         /// </summary>
-        public const byte TAG_IA5STRING = (byte)0x16;
+        public const byte TAG_IA5STRING = 0x16;
 
         /// <summary>
         /// Identifier for a ASN.1 sequency node.  Used internally.
         /// </summary>
-        public const byte TAG_SEQUENCE = (byte)0x30;
+        public const byte TAG_SEQUENCE = 0x30;
 
         /// <summary>
         /// Identifier for an inner message packet.  Used internally.
         /// </summary>
-        public const byte TAG_MESSAGE_PACKET = (byte)0x60;
+        public const byte TAG_MESSAGE_PACKET = 0x60;
 
         /// <summary>
         /// Identifier for a version ASN.1 node.  Used internally.
         /// </summary>
-        public const byte TAG_VERSION = (byte)0xA0;
+        public const byte TAG_VERSION = 0xA0;
 
         /// <summary>
         /// Identifier for the inner version ASN.1 node.  Used internally.
         /// </summary>
-        public const byte TAG_INNER_VERSION = (byte)0x0A;
+        public const byte TAG_INNER_VERSION = 0x0A;
 
         /// <summary>
         /// Identifier for an annotation ASN.1 node.  Used internally.
         /// </summary>
-        public const byte TAG_ANNOTATION = (byte)0xA1;
+        public const byte TAG_ANNOTATION = 0xA1;
 
         /// <summary>
         /// Identifier for the packet ASN.1 node.  Used internally.
         /// </summary>
-        public const byte TAG_PACKET = (byte)0xA2;
+        public const byte TAG_PACKET = 0xA2;
 
         /// <summary>
         /// Identifier for the inner message (packet value) ASN.1 node.  Used internally.
         /// </summary>
-        public const byte TAG_INNER_PACKET_VALUE_MESSAGE = (byte)0xAB;
+        public const byte TAG_INNER_PACKET_VALUE_MESSAGE = 0xAB;
 
         /// <summary>
         /// Identifier for the inner request (packet value) ASN.1 node.  Used internally.
         /// </summary>
-        public const byte TAG_INNER_PACKET_VALUE_REQUEST = (byte)0xA1;
+        public const byte TAG_INNER_PACKET_VALUE_REQUEST = 0xA1;
 
         /// <summary>
         /// Identifier for the inner certificate ASN.1 node.  Used internally.
         /// </summary>
-        public const byte TAG_CERTIFICATE = (byte)0xA0;
+        public const byte TAG_CERTIFICATE = 0xA0;
 
         /// <summary>
         /// Identifier for the inner challenge ASN.1 node.  Used internally.
         /// </summary>
-        public const byte TAG_CHALLENGE = (byte)0x80;
+        public const byte TAG_CHALLENGE = 0x80;
 
         private byte mTag;
         private int mLength;
@@ -85,7 +85,7 @@ namespace Mint.RennoVia.Core
         /// Construct an AsnNode with an "empty" data component.
         /// </summary>
         internal AsnNode(byte tag)
-            : this(tag, (byte[])null)
+            : this(tag, null)
         {
 
         }
@@ -163,9 +163,7 @@ namespace Mint.RennoVia.Core
                     pos = derPacket.Length;      // point past the end of the array (we have read all data).
             }
 
-            NodeDataExtract extract = new NodeDataExtract(ArrayUtility.CopyArray(derPacket, pos, length), pos += length);
-
-            return extract;
+            return new NodeDataExtract(ArrayUtility.CopyArray(derPacket, pos, length), pos + length);
         }
 
         /// <summary>
@@ -203,9 +201,7 @@ namespace Mint.RennoVia.Core
             if ((pos < 0) || ((pos + length) > derPacket.Length))
                 throw new IOException("Unexpected node structure.");
 
-            NodeDataExtract extract = new NodeDataExtract(ArrayUtility.CopyArray(derPacket, pos, length), pos += length);
-
-            return extract;
+            return new NodeDataExtract(ArrayUtility.CopyArray(derPacket, pos, length), pos + length);
         }
 
         /// <summary>
@@ -244,7 +240,7 @@ namespace Mint.RennoVia.Core
 
             // Seek to node data
             int pos = -1;
-            int length = 0xFF & (int)derPacket[nodeStart + 1];
+            int length = 0xFF & derPacket[nodeStart + 1];
             if (length <= 0x7f)
             {
                 pos = nodeStart + 2;     // offset and 1 byte DER Length value.
@@ -279,7 +275,7 @@ namespace Mint.RennoVia.Core
 
             // Get Length 
             int length = -1;
-            int len = 0xFF & (int)derPacket[nodeStart + 1];
+            int len = 0xFF & derPacket[nodeStart + 1];
 
             if (len <= 0x7f)
             {
@@ -290,12 +286,12 @@ namespace Mint.RennoVia.Core
                 byte bytes_to_follow = (byte)(len & 0x7f);
                 if ((bytes_to_follow == 1) && ((nodeStart + 2) < derPacket.Length))
                 {
-                    length = 0xFF & (int)derPacket[nodeStart + 2];
+                    length = 0xFF & derPacket[nodeStart + 2];
                 }
                 else if ((bytes_to_follow == 2) && ((nodeStart + 3) < derPacket.Length))
                 {
-                    length = (0xFF & ((int)derPacket[nodeStart + 2])) << 8;
-                    length = length | (0xFF & ((int)derPacket[nodeStart + 3]));
+                    length = (0xFF & derPacket[nodeStart + 2]) << 8;
+                    length = length | (0xFF & derPacket[nodeStart + 3]);
                 }
             }
 

@@ -97,18 +97,16 @@ namespace Mint.RennoVia.Core
 				return 0x00;
 			}
 
-			byte lVersion = (byte) ((lHighest & 0x0F) << 4 | (lLowest & 0x0F));
-
-			return lVersion;
+			return (byte) ((lHighest & 0x0F) << 4 | (lLowest & 0x0F));
 		}
 
 		public DateTime ToDateTime(byte[] data, int offset)
 		{
 			this.CheckArguments (data, offset, RennoViaData.SIZE_TIMESTAMP);
 
-			byte b1 = (byte) data [offset];
-			byte b2 = (byte) data [offset + 1];
-			byte b3 = (byte) data [offset + 2];
+			byte b1 = data [offset];
+			byte b2 = data [offset + 1];
+			byte b3 = data [offset + 2];
 
 			int dYear = ((b1 & 0xF0) >> 4) + 2010;
 			int dMonth = (b1 & 0x0F);
@@ -116,9 +114,7 @@ namespace Mint.RennoVia.Core
 			int dHour = (b2 << 5 & 0xE0) >> 3 | ((b3 & 0xFF) >> 6);
 			int dMinute = (b3 & 0x3F);
 
-			DateTime calendar = new DateTime(dYear, dMonth, dDay, dHour, dMinute, 0);
-
-			return calendar;
+			return new DateTime(dYear, dMonth, dDay, dHour, dMinute, 0);
 		}
 
 		public byte[] ConvertDateTime(DateTime calendar)
@@ -142,7 +138,7 @@ namespace Mint.RennoVia.Core
 		public bool ToBoolean(byte[] data, int offset)
 		{
 			this.CheckArguments (data, offset, RennoViaData.SIZE_BOOLEAN);
-			return (data [offset] == (byte) 0xFF);
+			return (data [offset] == 0xFF);
 		}
 
 		public byte[] ConvertBoolean(bool value) {
@@ -153,12 +149,10 @@ namespace Mint.RennoVia.Core
 		{
 			this.CheckArguments (data, offset, 4);
 
-			int value = (data [offset]) << 24
+			return (data [offset]) << 24
 					| (data [offset + 1] & 0xFF) << 16
 					| (data [offset + 2] & 0xFF) << 8
 					| (data [offset + 3] & 0xFF);
-
-			return value;
 		}
 
 		public byte[] ConvertInt(int value) 
@@ -175,11 +169,9 @@ namespace Mint.RennoVia.Core
 		{
 			this.CheckArguments (data, offset, 3);
 
-			int value = (data [offset] & 0xFF) << 16
+			return (data [offset] & 0xFF) << 16
 				| (data [offset + 1] & 0xFF) << 8
 				| (data [offset + 2] & 0xFF);
-
-			return value;
 		}
 
 		public byte[] Convert3ByteInt(int value) 
@@ -195,9 +187,8 @@ namespace Mint.RennoVia.Core
 		{
 			this.CheckArguments (data, offset, 2);
 
-			int value = (data [offset] & 0xFF) << 8
+			return (data [offset] & 0xFF) << 8
 				| (data [offset + 1] & 0xFF);
-			return value;
 		}
 
 		public byte[] Convert2ByteInt(int value) 

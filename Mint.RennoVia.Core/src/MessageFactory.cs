@@ -84,9 +84,7 @@ namespace Mint.RennoVia.Core
 				// Let's build a chain to ensure it has a valid Root CA
 				X509Chain lChain = new X509Chain (true);
 				lChain.ChainPolicy.RevocationMode = X509RevocationMode.Online;
-				bool lChainStatus = lChain.Build (lCert);
-
-				return lChainStatus;
+				return lChain.Build (lCert);
 			} catch (Exception) {
 				return false;
 			}
@@ -115,7 +113,7 @@ namespace Mint.RennoVia.Core
 
 			// Interpret the packet version byte and check version correctness
 			lPosition = AsnNode.MoveToDataAndCheck (lDerPacket, lPosition, AsnNode.TAG_SEQUENCE);
-			lPosition = AsnNode.MoveToDataAndCheck (lDerPacket, lPosition, (byte) AsnMessage.TAG_VERSION);
+			lPosition = AsnNode.MoveToDataAndCheck (lDerPacket, lPosition, AsnMessage.TAG_VERSION);
 			lPosition = AsnNode.MoveToDataAndCheck (lDerPacket, lPosition, AsnMessage.TAG_INNER_VERSION);
 			NodeDataExtract lExtract = AsnNode.ConsumeNodeData (lDerPacket, lPosition, AsnMessage.TAG_INNER_VERSION, AsnMessage.SIZE_PACKET_VERSION);
 

@@ -13,7 +13,7 @@ namespace Mint.RennoVia.Core
 		private const int SIZE_OF_DER_VALUE_DATA = 0xCA;
 
 		/* Tags used by the ValueMessage type. */
-		private const byte TAG_CERTIFICATE = (byte) 0xA0;
+		private const byte TAG_CERTIFICATE = 0xA0;
 
 		#endregion Constants
 
@@ -187,7 +187,6 @@ namespace Mint.RennoVia.Core
 				byte lRennoViaVersion = Converter.Instance.ConvertRennoViaVersion (this.RennoViaVersion);
 				byte[] lPayerId = Converter.Instance.ConvertRennoViaId (this.PayerId);
 				byte[] lPayeeId = Converter.Instance.ConvertRennoViaId (this.PayeeId);
-				CurrencyCode lCurrencyCode = this.CurrencyCode;
 				byte[] lAmount = Converter.Instance.Convert3ByteInt (this.Amount);
 				byte[] lChallenge = Converter.Instance.ConvertInt (this.Challenge);
 				byte[] lCreatedTime = Converter.Instance.ConvertDateTime (this.CreatedTime);
@@ -196,14 +195,13 @@ namespace Mint.RennoVia.Core
 				lData [0] = lRennoViaVersion;
 				Buffer.BlockCopy (lPayerId, 0, lData, 1, RennoViaData.SIZE_RENNOVIA_ID);
 				Buffer.BlockCopy (lPayeeId, 0, lData, 9, RennoViaData.SIZE_RENNOVIA_ID);
-				lData [17] = (byte) lCurrencyCode;
+				lData [17] = (byte) this.CurrencyCode;
 				Buffer.BlockCopy (lAmount, 0, lData, 18, RennoViaData.SIZE_AMOUNT);
 				Buffer.BlockCopy (lChallenge, 0, lData, 21, RennoViaData.SIZE_CHALLENGE);
 				Buffer.BlockCopy (lCreatedTime, 0, lData, 25, RennoViaData.SIZE_TIMESTAMP);
 				Buffer.BlockCopy (this.TAC, 0, lData, 28, RennoViaData.SIZE_TAC);
 
-				bool isVerified = lPublicKey.VerifyData (lData, "SHA1", this.Signature);
-				return isVerified;
+				return lPublicKey.VerifyData (lData, "SHA1", this.Signature);
 			}
 			catch (Exception) {
 				return false;
@@ -240,7 +238,7 @@ namespace Mint.RennoVia.Core
 			this.PayeeId = Converter.Instance.ToRennoViaId (lExtract.NodeData, 0);
 
 			lExtract = AsnNode.ConsumeNodeData (derValueData, lExtract.NextPosition, AsnNode.TAG_OCTET_STRING, RennoViaData.SIZE_CURRENCY_CODE);
-			this.CurrencyCode = (CurrencyCode) System.Convert.ToInt32 (lExtract.NodeData [0]);
+			this.CurrencyCode = (CurrencyCode) lExtract.NodeData [0];
 
 			lExtract = AsnNode.ConsumeNodeData (derValueData, lExtract.NextPosition, AsnNode.TAG_OCTET_STRING, RennoViaData.SIZE_AMOUNT);
 			this.Amount = Converter.Instance.To3ByteInt (lExtract.NodeData, 0);

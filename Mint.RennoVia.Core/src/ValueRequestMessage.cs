@@ -9,7 +9,7 @@ namespace Mint.RennoVia.Core
 		#region Constants
 
 		/* Tags used by the ValueRequestMessage type. */
-		private const byte TAG_CHALLENGE = (byte) 0x80;
+		private const byte TAG_CHALLENGE = 0x80;
 
 		#endregion Constants
 
@@ -134,7 +134,7 @@ namespace Mint.RennoVia.Core
 			mPayeeId = Converter.Instance.ToRennoViaId (lExtract.NodeData, 0);
 
 			lExtract = AsnNode.ConsumeNodeData (derPacket, lExtract.NextPosition, AsnNode.TAG_OCTET_STRING, RennoViaData.SIZE_CURRENCY_CODE);
-			CurrencyCode = (CurrencyCode)System.Convert.ToInt32 (lExtract.NodeData [0]);
+			CurrencyCode = (CurrencyCode) lExtract.NodeData [0];
 
 			lExtract = AsnNode.ConsumeNodeData (derPacket, lExtract.NextPosition, AsnNode.TAG_OCTET_STRING, RennoViaData.SIZE_AMOUNT);
 			Amount = Converter.Instance.To3ByteInt (lExtract.NodeData, 0);
