@@ -51,23 +51,23 @@ namespace Mint.RennoVia.Core
 				throw new ArgumentException ("tail cannot be null.");
 			}
 
-			int s2 = tail.Length;
-			int s1 = 0;
+			int tailLength = tail.Length;
+			int headLength = 0;
 			if (head != null) {
-				s1 = head.Length;
+				headLength = head.Length;
 			}
 
-			byte[] a = new byte[s1 + s2];
+			byte[] result = new byte[headLength + tailLength];
 
-			for (int i = 0; i < s1; i++) {
-				a [i] = head [i];
+			for (int i = 0; i < headLength; i++) {
+				result [i] = head [i];
 			}
 
-			for (int i = s1; i < (s1 + s2); i++) {
-				a [i] = tail [(i - s1)];
+			for (int i = headLength; i < (headLength + tailLength); i++) {
+				result [i] = tail [(i - headLength)];
 			}
 
-			return a;
+			return result;
 		}
 	}
 }

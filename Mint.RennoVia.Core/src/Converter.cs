@@ -117,13 +117,13 @@ namespace Mint.RennoVia.Core
 			return new DateTime(dYear, dMonth, dDay, dHour, dMinute, 0);
 		}
 
-		public byte[] ConvertDateTime(DateTime calendar)
+		public byte[] ConvertDateTime(DateTime timestamp)
 		{
-			int year = calendar.Year - 2010;
-			int month = calendar.Month;
-			int day = calendar.Day;
-			int hh = calendar.Hour;
-			int mm = calendar.Minute;
+			int year = timestamp.Year - 2010;
+			int month = timestamp.Month;
+			int day = timestamp.Day;
+			int hh = timestamp.Hour;
+			int mm = timestamp.Minute;
 
 			byte b1 = (byte) ((0x0F & year) << 4);
 			b1 |= (byte) (0x0F & month);
