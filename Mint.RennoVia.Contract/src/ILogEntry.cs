@@ -1,6 +1,3 @@
-using System;
-using System.Runtime.InteropServices;
-
 namespace Mint.RennoVia.Contract
 {
     using System;

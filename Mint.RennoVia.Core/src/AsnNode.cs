@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 
-using Mint.RennoVia.Core;
-
 namespace Mint.RennoVia.Core
 {
     /// <summary>

@@ -1,5 +1,3 @@
-using Mint.RennoVia.Core;
-
 namespace Mint.RennoVia.Core
 {
     /// <summary>
